@@ -199,7 +199,7 @@ namespace SelveFen.IM.Direct.Phone
 
             sp.Margin = new Thickness(2);
 
-            if (cs == ChatSource.Contact)
+            if (cs == ChatSource.OtherPerson)
             {
                 sp.Background = accent;
                 sp.HorizontalAlignment = HorizontalAlignment.Left;

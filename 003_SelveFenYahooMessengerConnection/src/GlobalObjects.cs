@@ -4,7 +4,7 @@ using SelveFen.Utilities;
 
 namespace SelveFen.YahooMessengerConnection
 {
-	public enum ChatSource { Me, OtherPerson, TimeStamp, Unknown }
+	public enum ChatSource { Me, OtherPerson, TimeStamp, Unknown, Surpress }
 
 	/// <summary>
 	/// Offline is -1 so that every shown state from Online upward is zero or more; Custom and Idle
@@ -68,4 +68,17 @@ namespace SelveFen.YahooMessengerConnection
 		public Contact(String st) { Id = st; }
     }
 
+    public class ChatMessage
+    {
+        public String Message { get; set; }
+        public ChatSource Source { get; set; }
+        public DateTime Timestamp { get; set; }
+    }
+
+    /// <summary>
+    /// Carries a notice through TriggerError that is only logged, with no exception text.
+    /// </summary>
+    public class DummyException : Exception
+    {
+    }
 }
