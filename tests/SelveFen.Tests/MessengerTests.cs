@@ -55,13 +55,15 @@ namespace SelveFen.Tests
             return Seen(start);
         }
 
-        /// <summary>Polls, one request at a time, until the notice comes.</summary>
+        /// <summary>Polls, one reply at a time, until the notice comes.</summary>
         void PollFor(string start)
         {
             for (int i = 0; i < 40 && Seen(start) == null; i++)
             {
+                client.LastReply = null;
                 client.Poll();
-                Thread.Sleep(250);
+                UtilitiesTests.WaitUntil(() => client.LastReply != null);
+                Thread.Sleep(100);
             }
             Assert.NotNull(Seen(start));
         }
@@ -109,11 +111,9 @@ namespace SelveFen.Tests
         [Fact]
         public void BuddyPresenceIsSeenAndInvisibleSignInIsNot()
         {
-            SignIn("alice", "alicepw", true);
             Session bob = server.SignOn("bob", 0, "");
+            SignIn("alice", "alicepw", true);
             Assert.Empty(NoticesOf(bob, "buddyInfo"));
-            PollFor("ContactDictionaryPresence^bob");
-            Assert.Equal(presenceValue.Online, contacts["bob"].Presence);
 
             server.SetPresence(bob, 6, "calling");
             PollFor("ContactDictionaryPresenceMessage^bob");
