@@ -98,7 +98,16 @@ namespace MessengerServer
             string text;
             lock (this)
             {
-                text = Answer(context.Request.HttpMethod, context.Request.Url.AbsolutePath, context.Request.QueryString, body.ToArray(), context.Response.Headers, ref status);
+                try
+                {
+                    text = Answer(context.Request.HttpMethod, context.Request.Url.AbsolutePath, context.Request.QueryString, body.ToArray(), context.Response.Headers, ref status);
+                }
+                catch (Exception ex)
+                {
+                    // A body or query that can't be read, such as a message that isn't JSON.
+                    status = 400;
+                    text = "Error=" + ex.Message;
+                }
             }
             byte[] bytes = Encoding.UTF8.GetBytes(text);
             context.Response.StatusCode = status;
