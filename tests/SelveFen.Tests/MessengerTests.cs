@@ -88,6 +88,7 @@ namespace SelveFen.Tests
             Assert.Equal(presenceValue.Busy, contacts["bob"].Presence);
             Assert.Equal("busy", contacts["bob"].PresenceMessage);
             Assert.Equal(presenceValue.Offline, contacts["carol"].Presence);
+            Assert.Contains(SelveFen.Utilities.LogFile.Instance.History, line => line.EndsWith("Login: Session Created"));
         }
 
         [Fact]

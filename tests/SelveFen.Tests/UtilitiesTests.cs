@@ -68,6 +68,25 @@ namespace SelveFen.Tests
         }
 
         [Fact]
+        public void PhoneTasksOpenWithTheValuesSet()
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Utility.Email("IM Buddy", "1.11.0.0", "Contact Us");
+                Utility.MoreSelveFen();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("EmailComposeTask: to info@sample-studio.example, subject IM Buddy 1.11.0.0 Contact Us", output.ToString());
+            Assert.Contains("MarketplaceSearchTask: Applications Sample Studio", output.ToString());
+        }
+
+        [Fact]
         public void SpeakFetchesAndPlaysTheSpokenAudio()
         {
             int played = SoundEffect.PlayedCount;
