@@ -266,7 +266,12 @@ namespace SelveFen.YahooMessengerConnection
             cm.Timestamp = DateTime.Now;
             cm.Source = ChatSource.OtherPerson;
 
-            AddMessage(cm,sender);
+            // A sender that is not a known contact, or junk with no sender, is skipped so that the
+            // rest of the poll reply is still handled.
+            if (sender != null && contactDictionary.ContainsKey(sender))
+            {
+                AddMessage(cm,sender);
+            }
         }
 
         public void ProcessPollResponse(String reply)
@@ -317,16 +322,18 @@ namespace SelveFen.YahooMessengerConnection
 
                 // Process logoff
                 JObject logOff = (JObject)response["logOff"];
-                // An unknown buddy throws here unguarded and ends processing of all remaining
-                // responses.
+                // A buddy not yet in the dictionary is skipped.
                 if (logOff != null)
                 {
                     iLastSequenceRead = (int)logOff["sequence"];
                     String buddy = (String)logOff["buddy"];
                     int status = (int)logOff["status"];
                     // buddy off line
-                    contactDictionary[buddy].Presence = (presenceValue)status;
-                    OnPropertyChanged("ContactDictionaryLogOff^" + buddy);
+                    if (contactDictionary.ContainsKey(buddy))
+                    {
+                        contactDictionary[buddy].Presence = (presenceValue)status;
+                        OnPropertyChanged("ContactDictionaryLogOff^" + buddy);
+                    }
                 }
 
                 // Handle offlinemessages.

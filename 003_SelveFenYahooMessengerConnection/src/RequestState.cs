@@ -19,6 +19,10 @@ namespace SelveFen.YahooMessengerConnection
         public HttpWebRequest request;
         public HttpWebResponse response;
         public Stream streamResponse;
+        /// <summary>
+        /// The body that the request-stream callback writes, kept with its own request.
+        /// </summary>
+        public string postData;
         public RequestState()
         {
             // Each asynchronous read fills at most 8192 bytes, so a larger body needs repeated

@@ -6,6 +6,7 @@ using SelveFen.Utilities;
 using System.Threading;
 using System.IO;
 using System.Collections.Generic;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace SelveFen.YahooMessengerConnection
@@ -129,12 +130,12 @@ namespace SelveFen.YahooMessengerConnection
 
         string oauth_nonce { get { return "oauth_nonce=" + r.Next(1000000).ToString(); } }
         string oauth_signature_method { get { return "oauth_signature_method=" + signatureMethod; } }
-        string oauth_timestamp { get { return "oauth_timestamp=" + DateTime.Now.Ticks.ToString(); } }
+        string oauth_timestamp { get { return "oauth_timestamp=" + ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString(); } }
         string oauth_token { get { return "oauth_token="+requestToken; } }
         string oauth_version { get { return "oauth_version=" + oAuthVersion; } }
         string oauth_signature { get { return "oauth_signature=" + sharedSecret + ampersand + requestTokenSecret; } }
 
-        public string OAuthString { get { return "&oauth_consumer_key=" + oAuth + "&oauth_signature_method=" + signatureMethod + "&oauth_nonce=" + r.Next(100000) + "&oauth_timestamp=" + DateTime.Now.Ticks.ToString() + "&oauth_signature=" + sharedSecret + ampersand + requestTokenSecret + "&oauth_version=" + oAuthVersion + "&oauth_token=" + requestToken; } }
+        public string OAuthString { get { return "&oauth_consumer_key=" + oAuth + "&oauth_signature_method=" + signatureMethod + "&oauth_nonce=" + r.Next(100000) + "&oauth_timestamp=" + ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString() + "&oauth_signature=" + sharedSecret + ampersand + requestTokenSecret + "&oauth_version=" + oAuthVersion + "&oauth_token=" + requestToken; } }
 
         static YMsgClient instance;
 
@@ -163,7 +164,7 @@ namespace SelveFen.YahooMessengerConnection
             StringBuilder sb = new StringBuilder();
             sb.Append("{");
             sb.Append("  \"presenceState\" : " + ((int)currentPresence).ToString() + ",");
-            sb.Append("  \"presenceMessage\" : \"" + pressenceMessage + "\",");
+            sb.Append("  \"presenceMessage\" : " + JsonConvert.ToString(pressenceMessage) + ",");
             sb.Append("  \"clientType\" : \"mobile\",");
             sb.Append("  \"clientCapabilities\" : [");
             sb.Append("     {");
@@ -361,6 +362,7 @@ namespace SelveFen.YahooMessengerConnection
         {
             StreamReader reader = new StreamReader(dataStream);
             string responseFromServer = reader.ReadToEnd();
+            reader.Close();
             lastReply = responseFromServer;
             return responseFromServer;
 
@@ -370,6 +372,7 @@ namespace SelveFen.YahooMessengerConnection
             Stream dataStream = response.GetResponseStream();
             StreamReader reader = new StreamReader(dataStream);
 			string responseFromServer = reader.ReadToEnd();
+            reader.Close();
 			lastReply = responseFromServer;
             return responseFromServer;
 			
@@ -584,6 +587,7 @@ namespace SelveFen.YahooMessengerConnection
         {
             try
             {
+                GetResponse(asynchronousResult).Close();
                 Exception ex = new Exception("Nothin");
                 TriggerError(ex, "Logged Off");
                 iFailures = 0;
@@ -629,6 +633,7 @@ namespace SelveFen.YahooMessengerConnection
             {
                 HttpWebResponse response = GetResponse(asynchronousResult);
                 ProcessSendMessageResponse(response);
+                response.Close();
 			}
 
             catch (WebException ex)
@@ -688,7 +693,7 @@ namespace SelveFen.YahooMessengerConnection
             LogFile.Instance.Add("LoginAndGetRequestToken " + loopNumber);
             StringBuilder sb = new StringBuilder();
 
-            string login = "https://login.yahoo.com/WSLogin/V1/get_auth_token?&login=" + username + "&passwd=" + password;
+            string login = "https://login.yahoo.com/WSLogin/V1/get_auth_token?&login=" + Uri.EscapeDataString(username) + "&passwd=" + Uri.EscapeDataString(password);
             if (captchaData != string.Empty)
             {
                 login += "&captchadata=" + captchaData + "&captchaword=" + CaptchaAnswer;
@@ -747,9 +752,10 @@ namespace SelveFen.YahooMessengerConnection
 
         private void SetPresenceGetRequestStreamCallback(IAsyncResult asynchronousResult)
         {
-            HttpWebRequest request = (HttpWebRequest)asynchronousResult.AsyncState;
+            RequestState posted = (RequestState)asynchronousResult.AsyncState;
+            HttpWebRequest request = posted.request;
             Stream postStream = request.EndGetRequestStream(asynchronousResult);
-            byte[] bytesToSend = UTF8Encoding.UTF8.GetBytes(PostData);
+            byte[] bytesToSend = UTF8Encoding.UTF8.GetBytes(posted.postData);
             postStream.Write(bytesToSend, 0, bytesToSend.Length);
             postStream.Close();
 
@@ -776,7 +782,8 @@ namespace SelveFen.YahooMessengerConnection
             byte[] bytesToSend = UTF8Encoding.UTF8.GetBytes(PostData);
             RequestState requestState = new RequestState();
             requestState.request = request;
-            request.BeginGetRequestStream(new AsyncCallback(SetPresenceGetRequestStreamCallback), request);
+            requestState.postData = PostData;
+            request.BeginGetRequestStream(new AsyncCallback(SetPresenceGetRequestStreamCallback), requestState);
             return HttpStatusCode.OK;
         }
 
@@ -799,9 +806,10 @@ namespace SelveFen.YahooMessengerConnection
 
         private void SendMessageGetRequestStreamCallback(IAsyncResult asynchronousResult)
         {
-            HttpWebRequest request = (HttpWebRequest)asynchronousResult.AsyncState;
+            RequestState posted = (RequestState)asynchronousResult.AsyncState;
+            HttpWebRequest request = posted.request;
             Stream postStream = request.EndGetRequestStream(asynchronousResult);
-            byte[] bytesToSend = UTF8Encoding.UTF8.GetBytes(PostData);
+            byte[] bytesToSend = UTF8Encoding.UTF8.GetBytes(posted.postData);
             postStream.Write(bytesToSend, 0, bytesToSend.Length);
             postStream.Close();
 
@@ -813,10 +821,11 @@ namespace SelveFen.YahooMessengerConnection
 
         private void DenyUserGetRequestStreamCallback(IAsyncResult asynchronousResult)
         {
-            HttpWebRequest request = (HttpWebRequest)asynchronousResult.AsyncState;
+            RequestState posted = (RequestState)asynchronousResult.AsyncState;
+            HttpWebRequest request = posted.request;
             Stream postStream = request.EndGetRequestStream(asynchronousResult);
-            byte[] bytesToSend = UTF8Encoding.UTF8.GetBytes(PostData);
-            postStream.Write(bytesToSend, 0, PostData.Length);
+            byte[] bytesToSend = UTF8Encoding.UTF8.GetBytes(posted.postData);
+            postStream.Write(bytesToSend, 0, bytesToSend.Length);
             postStream.Close();
             RequestState requestState = new RequestState();
             requestState.request = request;
@@ -825,10 +834,11 @@ namespace SelveFen.YahooMessengerConnection
 
         private void AcceptUserGetRequestStreamCallback(IAsyncResult asynchronousResult)
         {
-            HttpWebRequest request = (HttpWebRequest)asynchronousResult.AsyncState;
+            RequestState posted = (RequestState)asynchronousResult.AsyncState;
+            HttpWebRequest request = posted.request;
             Stream postStream = request.EndGetRequestStream(asynchronousResult);
-            byte[] bytesToSend = UTF8Encoding.UTF8.GetBytes(PostData);
-            postStream.Write(bytesToSend, 0, PostData.Length);
+            byte[] bytesToSend = UTF8Encoding.UTF8.GetBytes(posted.postData);
+            postStream.Write(bytesToSend, 0, bytesToSend.Length);
             postStream.Close();
             RequestState requestState = new RequestState();
             requestState.request = request;
@@ -868,8 +878,8 @@ namespace SelveFen.YahooMessengerConnection
             request.Method = "POST";
             request.ContentType = messengerContentType;
             request.UserAgent = messengerUserAgent;
-            string encodedMessage = XmlEncode(message);
-            PostData = "{ \"message\" : \"" + encodedMessage + "\" }";
+            string encodedMessage = JsonConvert.ToString(message);
+            PostData = "{ \"message\" : " + encodedMessage + " }";
             ChatMessage cm = new ChatMessage();
             cm.Timestamp = DateTime.Now;
             cm.Message = message;
@@ -877,7 +887,8 @@ namespace SelveFen.YahooMessengerConnection
             JSonProcessor.Instance.AddMessage(cm, userName);
             RequestState requestState = new RequestState();
             requestState.request = request;
-            request.BeginGetRequestStream(new AsyncCallback(SendMessageGetRequestStreamCallback), request);
+            requestState.postData = PostData;
+            request.BeginGetRequestStream(new AsyncCallback(SendMessageGetRequestStreamCallback), requestState);
 
             return HttpStatusCode.OK;
         }
@@ -966,7 +977,8 @@ namespace SelveFen.YahooMessengerConnection
             PostData = "{}";
             RequestState requestState = new RequestState();
             requestState.request = request;
-            request.BeginGetRequestStream(new AsyncCallback(DenyUserGetRequestStreamCallback), request);
+            requestState.postData = PostData;
+            request.BeginGetRequestStream(new AsyncCallback(DenyUserGetRequestStreamCallback), requestState);
 
             return HttpStatusCode.OK;
 
@@ -985,7 +997,8 @@ namespace SelveFen.YahooMessengerConnection
             PostData = "{}";
             RequestState requestState = new RequestState();
             requestState.request = request;
-            request.BeginGetRequestStream(new AsyncCallback(AcceptUserGetRequestStreamCallback), request);
+            requestState.postData = PostData;
+            request.BeginGetRequestStream(new AsyncCallback(AcceptUserGetRequestStreamCallback), requestState);
 
             return HttpStatusCode.OK;
 
@@ -1022,6 +1035,7 @@ namespace SelveFen.YahooMessengerConnection
                 string msg = "GetImageCallback failure:\r\n";
 
                 msg += e.Message;
+                LogFile.Instance.Add(msg);
             }
         }
 
@@ -1110,7 +1124,7 @@ namespace SelveFen.YahooMessengerConnection
             string server = "ftrelay.messenger.yahooapis.com";
             sb.Append("https://" + server + "/relay?sid=" + sessionId);
             sb.Append("&token=" + relayToken.ToString());
-            sb.Append("&sender=" + username);
+            sb.Append("&sender=" + Uri.EscapeDataString(username));
             sb.Append("&receiver=" + userName);
             sb.Append(OAuthString);
 

@@ -58,6 +58,8 @@ namespace SelveFen.Tests
             PropertyChangedEventHandler record = (s, e) => notices.Add(e.PropertyName);
             processor.PropertyChanged += record;
             processor.ProcessPollResponse("{\"@pendingMsg\":0,\"@syncStatus\":1,\"responses\":[" +
+                "{\"message\":{\"sequence\":0,\"sender\":\"dave\",\"receiver\":\"me\",\"msg\":\"not a buddy\"}}," +
+                "{\"message\":{\"sequence\":0,\"msg\":\"no sender\"}}," +
                 "{\"message\":{\"sequence\":0,\"sender\":\"bob\",\"receiver\":\"me\",\"msg\":\"a &lt; b &amp;&amp; c\"}}," +
                 "{\"offlineMessage\":{\"sequence\":1,\"messages\":[{\"sender\":\"carol\",\"receiver\":\"me\",\"msg\":\"earlier\"}]}}," +
                 "{\"buddyState\":{\"sequence\":2,\"sender\":\"bob\",\"presenceState\":2,\"presenceMessage\":\"busy\"}}," +

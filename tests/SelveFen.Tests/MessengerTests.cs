@@ -92,6 +92,13 @@ namespace SelveFen.Tests
         }
 
         [Fact]
+        public void SignInWithReservedUrlCharactersInThePassword()
+        {
+            SignIn("dave", "pass&word+1", false);
+            Assert.Equal(presenceValue.Offline, contacts["alice"].Presence);
+        }
+
+        [Fact]
         public void MessagesGoBothWaysAndWaitWhileSignedOff()
         {
             Session bob = server.SignOn("bob", 0, "");
@@ -99,10 +106,10 @@ namespace SelveFen.Tests
             SignIn("alice", "alicepw", false);
             PollFor("ContactHistory^bob^OtherPerson^offline: sent while <away>");
 
-            client.SendMessage("bob", "1 < 2 & \"so\" 'on'");
-            WaitFor("ContactHistory^bob^Me^1 < 2 & \"so\" 'on'");
+            client.SendMessage("bob", "1 < 2 & \"so\" 'on' \\\nnext line");
+            WaitFor("ContactHistory^bob^Me^1 < 2 & \"so\" 'on' \\\nnext line");
             UtilitiesTests.WaitUntil(() => NoticesOf(bob, "message").Count == 1);
-            Assert.Equal("1 &lt; 2 &amp; &quot;so&quot; &apos;on&apos;", (string)NoticesOf(bob, "message")[0]["msg"]);
+            Assert.Equal("1 < 2 & \"so\" 'on' \\\nnext line", (string)NoticesOf(bob, "message")[0]["msg"]);
 
             server.Send(bob, "alice", YMsgClient.XmlEncode("a > b & c"));
             PollFor("ContactHistory^bob^OtherPerson^a > b & c");
@@ -129,11 +136,11 @@ namespace SelveFen.Tests
             SignIn("alice", "alicepw", false);
             Assert.Single(NoticesOf(bob, "buddyInfo"));
 
-            client.SetPresence(presenceValue.Busy, "in a meeting");
-            WaitFor("Presence: Busy: in a meeting");
+            client.SetPresence(presenceValue.Busy, "in a \"meeting\" \\ back at 3");
+            WaitFor("Presence: Busy: in a \"meeting\" \\ back at 3");
             JsonNode status = NoticesOf(bob, "buddyStatus").Single();
             Assert.Equal(2, (int)status["presenceState"]);
-            Assert.Equal("in a meeting", (string)status["presenceMessage"]);
+            Assert.Equal("in a \"meeting\" \\ back at 3", (string)status["presenceMessage"]);
 
             client.LogOff();
             Assert.False(client.LoggedOn);
