@@ -62,6 +62,9 @@ namespace SelveFen.Utilities
 
         void client_GetLanguagesForSpeakCompleted(object sender, GetLanguagesForSpeakCompletedEventArgs e)
         {
+            // On a failed call the list is left as it was.
+            if (e.Error != null)
+                return;
             // Replaces the whole collection, so bindings follow through the SpeechUrls-style
             // change notice rather than item events.
             Languages = e.Result;
@@ -134,6 +137,7 @@ namespace SelveFen.Utilities
                     using (var isoStream = isoFile.CreateFile(filename_local))
                     {
                         CopyStream(e.Result, isoStream);
+                        e.Result.Close();
                         isoStream.Close();
                     }
                     // Waits on the calling thread until the file is visible; if it never appears

@@ -50,9 +50,7 @@ namespace SelveFen.Utilities
             get { return _photoFileStream;  }
             set
             {
-                // This raises "LastStream", not "PhotoFileStream", so bindings to PhotoFileStream
-                // are not notified.
-                _photoFileStream = value; OnPropertyChanged("LastStream"); ;
+                _photoFileStream = value; OnPropertyChanged("PhotoFileStream"); ;
             }
         }
 
@@ -94,9 +92,11 @@ namespace SelveFen.Utilities
 
                 // The file name is relative to the app's install folder, so the sound must be
                 // deployed as content.
-                SoundEffect s = SoundEffect.FromStream(
-                 TitleContainer.OpenStream(fileName));
-                s.Play();
+                using (Stream stream = TitleContainer.OpenStream(fileName))
+                {
+                    SoundEffect s = SoundEffect.FromStream(stream);
+                    s.Play();
+                }
             }
             catch (Exception e)
             {
@@ -111,9 +111,7 @@ namespace SelveFen.Utilities
             _lastStream = null;
             _imageToSet = null;
             _panoramaToSet = null;
-            // Sets the field directly, so no PropertyChanged event is raised for
-            // NeedPhotoFileStream.
-            needPhotoFileStream = true;
+            NeedPhotoFileStream = true;
             _photoChooser.Show();
         }
 
@@ -128,16 +126,13 @@ namespace SelveFen.Utilities
             _photoChooser.Show();
         }
 
-        /// <summary>
-        /// needPhotoFileStream is not reset here, so if it was left true the chosen photo goes to
-        /// PhotoFileStream and not to the panorama.
-        /// </summary>
         public void StartPhotoChooser(string targetFile, Panorama panoramaToSet)
         {
             _lastTargetFile = targetFile;
             _imageToSet = null;
             _panoramaToSet = panoramaToSet;
             _photoFileStream = null;
+            needPhotoFileStream = false;
             _photoChooser.Show();
         }
 

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Threading;
 using System.Windows.Controls;
+using Microsoft.Phone.Controls;
 using Microsoft.Phone.Tasks;
 using Microsoft.Xna.Framework.Audio;
 using SelveFen.Utilities;
@@ -53,6 +55,18 @@ namespace SelveFen.Tests
                 Image image = new Image();
                 new Utility().StartPhotoChooser("photo.jpg", image);
                 Assert.NotNull(image.Source);
+
+                // Stream mode hands the photo on; the panorama overload afterwards shows and saves it.
+                Utility util = new Utility();
+                List<string> notices = new List<string>();
+                util.PropertyChanged += (s, e) => notices.Add(e.PropertyName);
+                util.StartPhotoChooserForFileStream();
+                Assert.NotNull(util.PhotoFileStream);
+                Assert.Contains("PhotoFileStream", notices);
+                Delete("photo.jpg");
+                Panorama panorama = new Panorama();
+                util.StartPhotoChooser("photo.jpg", panorama);
+                Assert.NotNull(panorama.Background);
             }
             finally
             {
