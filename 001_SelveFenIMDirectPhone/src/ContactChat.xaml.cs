@@ -141,8 +141,7 @@ namespace SelveFen.IM.Direct.Phone
         public ContactChat(MainPage main, Contact cont)
         {
             InitializeComponent();
-            // This handler stays on the shared client instance and is never removed here, so a
-            // closed tab can still receive BitmapDone.
+            // This handler stays on the shared client instance until the tab is closed.
             YMsgClient.Instance.PropertyChanged += new PropertyChangedEventHandler(Instance_PropertyChanged);
 
             Contact = cont;
@@ -295,6 +294,8 @@ namespace SelveFen.IM.Direct.Phone
 
         private void buttonClose_Click_1(object sender, RoutedEventArgs e)
         {
+            YMsgClient.Instance.PropertyChanged -= Instance_PropertyChanged;
+            contact.PropertyChanged -= contact_PropertyChanged;
             mp.RemoveTab(target);
         }
 
