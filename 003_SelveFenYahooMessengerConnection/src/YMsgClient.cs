@@ -135,7 +135,7 @@ namespace SelveFen.YahooMessengerConnection
         string oauth_version { get { return "oauth_version=" + oAuthVersion; } }
         string oauth_signature { get { return "oauth_signature=" + sharedSecret + ampersand + requestTokenSecret; } }
 
-        public string OAuthString { get { return "&oauth_consumer_key=" + oAuth + "&oauth_signature_method=" + signatureMethod + "&oauth_nonce=" + r.Next(100000) + "&oauth_timestamp=" + ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString() + "&oauth_signature=" + sharedSecret + ampersand + requestTokenSecret + "&oauth_version=" + oAuthVersion + "&oauth_token=" + requestToken; } }
+        public string OAuthString { get { return "&oauth_consumer_key=" + oAuth + "&oauth_signature_method=" + signatureMethod + "&oauth_nonce=" + r.Next(100000) + "&" + oauth_timestamp + "&oauth_signature=" + sharedSecret + ampersand + requestTokenSecret + "&oauth_version=" + oAuthVersion + "&oauth_token=" + requestToken; } }
 
         static YMsgClient instance;
 
