@@ -84,8 +84,8 @@ namespace SelveFen.YahooMessengerConnection
         /// </summary>
         public void ProcessLogoffUser(String reply)
         {
-            JObject stuff = JObject.Parse(reply);
-            JArray contacts = (JArray)stuff["contacts"];
+            JObject json = JObject.Parse(reply);
+            JArray contacts = (JArray)json["contacts"];
 
             Utilities.LogFile.Instance.Add("ProcessLogoffUser:" + contacts.Count.ToString());
 
@@ -108,8 +108,7 @@ namespace SelveFen.YahooMessengerConnection
                 // May not have custom presence message
                 try
                 {
-                    String p = (String)presence["presenceMessage"];
-                    c.PresenceMessage = p;
+                    c.PresenceMessage = (String)presence["presenceMessage"];
                 }
                 catch
                 {
@@ -137,8 +136,8 @@ namespace SelveFen.YahooMessengerConnection
         /// </summary>
         public void ProcessGetBuddies(String reply)
         {
-            JObject stuff = JObject.Parse(reply);
-            JArray contacts = (JArray)stuff["contacts"];
+            JObject json = JObject.Parse(reply);
+            JArray contacts = (JArray)json["contacts"];
 
             Utilities.LogFile.Instance.Add("ProcessGetBuddies:" + contacts.Count.ToString());
 
@@ -159,8 +158,7 @@ namespace SelveFen.YahooMessengerConnection
                 // May not have custom presence message
                 try
                 {
-                    String p = (String)presence["presenceMessage"];
-                    c.PresenceMessage = p;
+                    c.PresenceMessage = (String)presence["presenceMessage"];
                 }
                 catch
                 {

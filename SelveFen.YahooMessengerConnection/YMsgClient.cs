@@ -381,10 +381,7 @@ namespace SelveFen.YahooMessengerConnection
 		public HttpWebResponse GetResponse(IAsyncResult asynchronousResult)
 		{
             RequestState requestState = (RequestState) asynchronousResult.AsyncState;
-            HttpWebRequest request = requestState.request;
-            WebResponse webResponse = request.EndGetResponse(asynchronousResult);
-            HttpWebResponse response = (HttpWebResponse)webResponse;
-            requestState.response = response;
+            requestState.response = (HttpWebResponse)requestState.request.EndGetResponse(asynchronousResult);
             return requestState.response;
 		}
 
@@ -513,8 +510,7 @@ namespace SelveFen.YahooMessengerConnection
                 }
                 else
                 {
-                    Exception ex = new Exception("Nothin");
-                    TriggerError(ex, "Logged Off");
+                    TriggerError(new Exception("Nothin"), "Logged Off");
                 }
 			}
             catch (WebException ex)
@@ -588,8 +584,7 @@ namespace SelveFen.YahooMessengerConnection
             try
             {
                 GetResponse(asynchronousResult).Close();
-                Exception ex = new Exception("Nothin");
-                TriggerError(ex, "Logged Off");
+                TriggerError(new Exception("Nothin"), "Logged Off");
                 iFailures = 0;
             }
             catch (WebException ex)
@@ -691,7 +686,6 @@ namespace SelveFen.YahooMessengerConnection
             loginAsInvisible = signinAsInvisible;
 
             LogFile.Instance.Add("LoginAndGetRequestToken " + loopNumber);
-            StringBuilder sb = new StringBuilder();
 
             string login = "https://login.yahoo.com/WSLogin/V1/get_auth_token?&login=" + Uri.EscapeDataString(username) + "&passwd=" + Uri.EscapeDataString(password);
             if (captchaData != string.Empty)
@@ -779,7 +773,6 @@ namespace SelveFen.YahooMessengerConnection
             request.UserAgent = messengerUserAgent;
             PostData = PresenceString();
             LogFile.Instance.Add("SetPresence Request:" + currentPresence.ToString() + ": " + pressenceMessage );
-            byte[] bytesToSend = UTF8Encoding.UTF8.GetBytes(PostData);
             RequestState requestState = new RequestState();
             requestState.request = request;
             requestState.postData = PostData;
@@ -1016,7 +1009,7 @@ namespace SelveFen.YahooMessengerConnection
                 string originalName = responses[0].Substring(i + 1);
 
                 JSonProcessor.Instance.ContactDictionary[originalName].ImageString = imageString;
-                string reply = GetResponseString(response);
+                GetResponseString(response);
             }
             return response.StatusCode;
         }
@@ -1139,8 +1132,6 @@ namespace SelveFen.YahooMessengerConnection
             cm.Source = ChatSource.Me;
             JSonProcessor.Instance.AddMessage(cm, userName);
             
-            RequestState requestState = new RequestState();
-            requestState.request = request;
             request.BeginGetRequestStream(new AsyncCallback(SendImageGetRequestStreamCallback), request);
 
             return HttpStatusCode.OK;
