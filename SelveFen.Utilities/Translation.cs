@@ -131,8 +131,7 @@ namespace SelveFen.Utilities
             {
                 try
                 {
-                    bool exists = isoFile.FileExists(filename_local);
-                    if (exists == true)
+                    if (isoFile.FileExists(filename_local))
                         isoFile.DeleteFile(filename_local);
                     using (var isoStream = isoFile.CreateFile(filename_local))
                     {

@@ -50,7 +50,7 @@ namespace SelveFen.Utilities
             get { return _photoFileStream;  }
             set
             {
-                _photoFileStream = value; OnPropertyChanged("PhotoFileStream"); ;
+                _photoFileStream = value; OnPropertyChanged("PhotoFileStream");
             }
         }
 
@@ -186,10 +186,8 @@ namespace SelveFen.Utilities
 
         public static string ByteArrayToStr(byte[] dBytes)
         {
-            string str;
             UTF8Encoding utf = new UTF8Encoding();
-            str = utf.GetString(dBytes, 0, dBytes.Length);
-            return str;
+            return utf.GetString(dBytes, 0, dBytes.Length);
         }
 
         public static Byte[] StrToByteArray(string str)
@@ -235,7 +233,7 @@ namespace SelveFen.Utilities
                 string s = reader.ReadToEnd();
                 reader.Close();
 
-                return s.ToString();
+                return s;
             }
             catch
             {
@@ -331,8 +329,7 @@ namespace SelveFen.Utilities
             XmlSerializer serializer = new XmlSerializer(typeof(T));
             StringWriter textWriter = new StringWriter();
             serializer.Serialize(textWriter, o);
-            string retstr = textWriter.ToString();
-            return retstr;
+            return textWriter.ToString();
         }
 
         public static T DeserializeFromXml<T>(string xml)
@@ -376,10 +373,8 @@ namespace SelveFen.Utilities
 
             captureBitmap.Render(p, p.RenderTransform);
 
-            BitmapSource bmp = captureBitmap;
-
             Image image = new Image();
-            image.Source = bmp;
+            image.Source = captureBitmap;
             return true;
         }
 
@@ -415,8 +410,7 @@ namespace SelveFen.Utilities
 
         public static bool HasNetworkConnection()
         {
-            bool n = NetworkInterface.GetIsNetworkAvailable();
-            return n;
+            return NetworkInterface.GetIsNetworkAvailable();
         }
 
         #region Store
