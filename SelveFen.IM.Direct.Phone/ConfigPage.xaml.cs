@@ -65,8 +65,7 @@ namespace SelveFen.IM.Direct.Phone
                 ap.ConfigSettings.ConnectOnStart = (bool)(checkBoxConnectOnStart.IsChecked);
                 // The whole settings object is serialized at once, so a property added to the
                 // settings is saved without changing this code.
-                String x = Utility.ObjectToString<ConfigFile>(ap.ConfigSettings);
-                util.WriteStringToIsolatedStorage(x, "config.xml");
+                util.WriteStringToIsolatedStorage(Utility.ObjectToString<ConfigFile>(ap.ConfigSettings), "config.xml");
             }
             catch
             { }

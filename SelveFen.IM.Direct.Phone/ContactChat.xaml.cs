@@ -193,7 +193,7 @@ namespace SelveFen.IM.Direct.Phone
             tb.Width = 300;
             sp.Width = 300;
 
-            var cut = Application.Current.Resources["PhoneForegroundBrush"] as SolidColorBrush;
+            var foreground = Application.Current.Resources["PhoneForegroundBrush"] as SolidColorBrush;
             SolidColorBrush accent = Application.Current.Resources["PhoneAccentBrush"] as SolidColorBrush;
 
             sp.Margin = new Thickness(2);
@@ -225,7 +225,7 @@ namespace SelveFen.IM.Direct.Phone
                 sp.HorizontalAlignment = HorizontalAlignment.Right;
                 tb.HorizontalAlignment = HorizontalAlignment.Right;
                 tb.Foreground = accent;
-                sp.Background = cut;
+                sp.Background = foreground;
             }
             if (cs == ChatSource.Surpress)
             {
